@@ -60,7 +60,7 @@ internal sealed class TestVolume
             : DiscUtils.Raw.Disk.Initialize(file, Ownership.None, Capacity);
         BiosPartitionTable.Initialize(disk, WellKnownPartitionType.WindowsNtfs);
         using NtfsFileSystem fs = NtfsFileSystem.Format(new VolumeManager(disk).GetLogicalVolumes()[0], "TEST");
-        new TestVolume.Builder(fs).Populate();
+        new Builder(fs).Populate();
     }
 
     private void Populate(NtfsFileSystem fs)
