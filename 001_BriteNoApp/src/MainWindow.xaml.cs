@@ -49,6 +49,7 @@ public partial class MainWindow : FluentWindow
         // The band is placed from the host width and the current span, so it is redrawn whenever
         // the bins are replaced.
         _viewModel.DensityBins.CollectionChanged += OnDensityBinsChanged;
+        _viewModel.PropertyChanged += OnViewModelPropertyChanged;
         Closed += OnClosed;
 
         // Only one startup source is loaded, in this order of precedence: image, volume letter,
@@ -342,6 +343,13 @@ public partial class MainWindow : FluentWindow
     private void OnDensityBinsChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
     {
         if (!_isDraggingBand)
+            PositionSelectionBand();
+    }
+
+    private void OnViewModelPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        // A load, Apply or drag moves the window; the band follows it.
+        if ((e.PropertyName is nameof(MainViewModel.WindowFrom) or nameof(MainViewModel.WindowTo)) && !_isDraggingBand)
             PositionSelectionBand();
     }
 

@@ -37,6 +37,18 @@ public class SourceTests
     }
 
     [Fact]
+    public void VolumeProviderSlicesABareVolume()
+    {
+        using var provider = new VolumeArtifactProvider(TestVolume.Shared.VolumePath);
+
+        SliceResult result = SliceEngine.Slice(provider, TestVolume.Window, TestVolume.TempDir(), sourceKind: "volume");
+
+        Assert.True(result.Verification.Ok, string.Join("; ", result.Verification.Failures));
+        Assert.NotNull(result.UsnSlicePath);
+        Assert.Throws<InvalidDataException>(() => new VolumeArtifactProvider(TestVolume.Shared.MftPath));
+    }
+
+    [Fact]
     public void CimDateTimeParsesTheInstantAndRejectsMalformedValues()
     {
         DateTimeOffset parsed = CimDateTime.Parse("20260714093005.123456+060");

@@ -18,8 +18,8 @@ public sealed class ImageArtifactProvider : IArtifactProvider, IDisposable
     /// <summary>
     /// Named-stream path within the volume; the journal's data lives in the $J stream of $UsnJrnl.
     /// </summary>
-    private const string UsnJournalPath = @"$Extend\$UsnJrnl:$J";
-    private const string MftDataPath = @"$MFT::$DATA";
+    internal const string UsnJournalPath = @"$Extend\$UsnJrnl:$J";
+    internal const string MftDataPath = @"$MFT::$DATA";
 
     private static readonly object RegistrationGate = new();
     /// <summary>
