@@ -9,9 +9,9 @@ public sealed class MftIndex
     private readonly Dictionary<long, MftRecord> _byEntry;
     private readonly Dictionary<long, List<long>> _extensions;
 
+    /// <summary>The reader yields records in ascending entry order, which Records keeps.</summary>
     private MftIndex(List<MftRecord> records)
     {
-        records.Sort((a, b) => a.EntryNumber.CompareTo(b.EntryNumber));
         _records = records;
         _byEntry = new Dictionary<long, MftRecord>(records.Count);
         _extensions = new Dictionary<long, List<long>>();
