@@ -37,6 +37,8 @@ public class UsnTests
         Assert.Equal(new[] { 4096L, 4096 + v2.Length + 16 }, entries.Select(e => e.Offset));
         Assert.Equal(new UsnRecord(2, 0, T, 0x2, 0x20, 40, 3, 30, 1, "a.txt"), entries[0].Record);
         Assert.Equal(new UsnRecord(3, 77, T, 0x100, 0, 0x1234_5678_9ABC, 9, 31, 2, "b.docx"), entries[1].Record);
+        // A journal whose length is no multiple of 8 can end in a partial run of padding.
+        Assert.Equal("a.txt", Assert.Single(Read(v2, new byte[12])).Record.FileName);
     }
 
     [Fact]

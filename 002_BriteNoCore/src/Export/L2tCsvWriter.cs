@@ -47,7 +47,7 @@ public static class L2tCsvWriter
             // Extensions are compared lowercased. A name with no extension yields "", so only an
             // empty entry in the include list keeps it.
             if (hasInclude && !filter.IncludeExtensions!.Contains(ext)) continue;
-            if (filter.ExcludeExtensions is { Count: > 0 } && filter.ExcludeExtensions.Contains(ext)) continue;
+            if (!hasInclude && filter.ExcludeExtensions is { Count: > 0 } && filter.ExcludeExtensions.Contains(ext)) continue;
 
             var resolved = resolver.ResolvePrimary(rec);
             // With include prefixes set, a record is kept only when its path starts with one of

@@ -45,7 +45,7 @@ public static class MftCsvWriter
             var primaryNullable = rec.PrimaryName();
             string ext = ExtensionOf(primaryNullable?.Name);
             if (hasInclude && !filter.IncludeExtensions!.Contains(ext)) continue;
-            if (filter.ExcludeExtensions is { Count: > 0 } && filter.ExcludeExtensions.Contains(ext)) continue;
+            if (!hasInclude && filter.ExcludeExtensions is { Count: > 0 } && filter.ExcludeExtensions.Contains(ext)) continue;
 
             var resolved = resolver.ResolvePrimary(rec);
             // Kept only when the resolved path starts with one of the include prefixes

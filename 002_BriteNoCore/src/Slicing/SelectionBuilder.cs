@@ -30,7 +30,7 @@ public static class SelectionBuilder
         var selection = new HashSet<long>();
 
         // When an include-extension allow-list is present it is the authoritative
-        // deciding set: keep only records whose extension is in it.
+        // deciding set: keep only records whose extension is in it, and ignore the exclude list.
         bool includeAllowList = filter.IncludeExtensions is { Count: > 0 };
 
         foreach (MftRecord record in idx.Records)
@@ -45,7 +45,7 @@ public static class SelectionBuilder
             if (includeAllowList && !filter.IncludeExtensions!.Contains(ext))
                 continue;
 
-            if (filter.ExcludeExtensions is { Count: > 0 } exc && exc.Contains(ext))
+            if (!includeAllowList && filter.ExcludeExtensions is { Count: > 0 } exc && exc.Contains(ext))
                 continue;
 
             // IsPathExcluded is reused here as a "starts with any prefix" test. The call is

@@ -62,8 +62,9 @@ public sealed class ImageArtifactProvider : IArtifactProvider, IDisposable
         }
         catch
         {
-            // The filesystem and partition stream are not disposed here; only the disk is released
-            // when setup fails.
+            // Whatever was opened before the failure is released, filesystem first, disk last.
+            _ntfs?.Dispose();
+            _partitionStream?.Dispose();
             disk.Dispose();
             throw;
         }

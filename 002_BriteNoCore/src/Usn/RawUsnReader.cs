@@ -82,7 +82,8 @@ public sealed class RawUsnReader
                 }
                 while (filled - pos >= 4 && BitConverter.ToUInt32(buf, pos) == 0);
                 // If the scan runs past the buffered bytes, the next pass compacts and refills
-                // before reading a length; pos can overshoot filled by up to 4 here.
+                // before reading a length; pos can overshoot filled by up to 4 here, and the
+                // compaction carries that overshoot over into the refilled buffer.
                 continue;
             }
 
@@ -133,17 +134,21 @@ public sealed class RawUsnReader
         }
     }
 
-    /// <summary>Shifts unconsumed tail to position 0 and folds the dropped prefix into <c>streamBase</c>.</summary>
+    /// <summary>
+    /// Shifts unconsumed tail to position 0 and folds the dropped prefix into <c>streamBase</c>. A
+    /// <paramref name="pos"/> past <paramref name="filled"/> keeps its overshoot over an empty buffer.
+    /// </summary>
     private static void CompactToFront(byte[] buf, ref int pos, ref int filled, ref long streamBase)
     {
         // Nothing consumed yet, so there is nothing to shift and streamBase must stay unchanged.
         if (pos <= 0)
             return;
-        int live = filled - pos;
+        int drop = Math.Min(pos, filled);
+        int live = filled - drop;
         if (live > 0)
-            Buffer.BlockCopy(buf, pos, buf, 0, live);
-        streamBase += pos;
-        pos = 0;
+            Buffer.BlockCopy(buf, drop, buf, 0, live);
+        streamBase += drop;
+        pos -= drop;
         filled = live;
     }
 
