@@ -113,6 +113,7 @@ public partial class MainWindow : FluentWindow
     private void OnClosed(object? sender, EventArgs e)
     {
         Closed -= OnClosed;
+        ApplicationThemeManager.Changed -= OnApplicationThemeChanged;
         // Releases the loaded data source when the window closes.
         _viewModel.DisposeProvider();
     }
@@ -187,7 +188,7 @@ public partial class MainWindow : FluentWindow
 
         // For example, existing "2024-03-05 14:30:00" with 2024-06-01 picked gives "2024-06-01
         // 14:30:00".
-        return (pickedDate.Date + time).ToString("yyyy-MM-dd HH:mm:ss");
+        return (pickedDate.Date + time).ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
     }
 
     private void OnThemeToggle(object sender, RoutedEventArgs e)
@@ -325,8 +326,8 @@ public partial class MainWindow : FluentWindow
         var to = TimeAxis.FractionToTime(rightX / width, _viewModel.SpanMin, _viewModel.SpanMax);
         // The text is written at whole-second precision, so the applied window is rounded to the
         // second.
-        _viewModel.FromText = from.ToString("yyyy-MM-dd HH:mm:ss");
-        _viewModel.ToText = to.ToString("yyyy-MM-dd HH:mm:ss");
+        _viewModel.FromText = from.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+        _viewModel.ToText = to.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
         if (_viewModel.ApplyWindowCommand.CanExecute(null))
             _viewModel.ApplyWindowCommand.Execute(null);
         e.Handled = true;
