@@ -10,10 +10,10 @@ namespace BriteNo.Core.Slicing;
 ///
 /// <para><b>MFT-side, the default is SI-only.</b> The window is checked against the
 /// record's $STANDARD_INFORMATION MACB times. Also anchoring on the $FILE_NAME
-/// attribute is opt-in (<see cref="SiAndFn"/>), not the default. (PRD §§17.1–17.2.)</para>
+/// attribute is opt-in (<see cref="SiAndFn"/>), not the default.</para>
 ///
 /// <para><b>USN-side</b> is a single declared strategy: the record's own change
-/// timestamp. (PRD §7.7 step 4 / §17.3.)</para>
+/// timestamp.</para>
 /// </summary>
 public sealed class FilterPredicate
 {

@@ -14,11 +14,11 @@ namespace BriteNo.Core.Slicing;
 /// Every dropped record becomes an all-zero slot.
 ///
 /// <para><b>Record-preserving, not a compaction.</b> A retained record lands at the
-/// same byte offset <c>entry × recordSize</c> it occupies in the source $MFT
-/// (PRD §17.5). <c>MftRecord.EntryNumber</c> is the array index, never a compacted
+/// same byte offset <c>entry × recordSize</c> it occupies in the source $MFT.
+/// <c>MftRecord.EntryNumber</c> is the array index, never a compacted
 /// output position.</para>
 ///
-/// <para><b>Output is always SPARSE</b> (PRD §9.6 / §17.4): the output lives in the
+/// <para><b>Output is always SPARSE</b>: the output lives in the
 /// case folder, and a normal stream would materialize the large dropped middle of
 /// the $MFT as real zero bytes. <see cref="SparseFile.OpenNewSparse"/> marks the new
 /// file sparse. An absent retained entry is simply left as the file's

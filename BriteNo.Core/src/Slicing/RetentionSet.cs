@@ -12,7 +12,7 @@ namespace BriteNo.Core.Slicing;
 /// <para><b>Why the closure exists.</b> A shadow MFT carries records <i>native</i>,
 /// not just hits. <c>PathResolver.ResolvePrimary</c> walks a file's parent chain via
 /// <c>idx.TryGet</c>, so a kept hit whose ancestors aren't also kept cannot resolve
-/// its path. (PRD §17.5.3.)</para>
+/// its path.</para>
 ///
 /// <para><b>Closure rules</b>: keep the selection; always keep the given system
 /// entries plus entries 0–15; for each kept record add its <c>BaseRecordEntry</c>

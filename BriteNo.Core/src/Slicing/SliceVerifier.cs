@@ -41,7 +41,7 @@ public static class SliceVerifier
 
         var present = new HashSet<long>(index.Records.Select(r => r.EntryNumber));
 
-        // (a)+(b): the slice contains exactly the expected live set, no more, no less.
+        // The slice contains exactly the expected live set, no more, no less.
         foreach (long extra in present.OrderBy(x => x))
             if (!expectedPresent.Contains(extra))
                 failures.Add($"unexpected entry {extra} present in slice (out-of-window leak)");
@@ -50,7 +50,7 @@ public static class SliceVerifier
             if (!present.Contains(missing))
                 failures.Add($"expected entry {missing} missing from slice");
 
-        // (c): count records that resolve to an orphan path
+        // Count the records that resolve to an orphan path.
         var resolver = new PathResolver(index);
         // A record counts once even if several of its resolved paths are orphans.
         int orphans = 0;
