@@ -42,8 +42,8 @@ public static class L2tCsvWriter
         {
             if (!siPredicate.Keeps(rec)) continue;
 
-            var primaryNullable = rec.PrimaryName();
-            string ext  = ExtensionOf(primaryNullable?.Name);
+            var primary = rec.PrimaryName();
+            string ext  = ExtensionOf(primary?.Name);
             // Extensions are compared lowercased. A name with no extension yields "", so only an
             // empty entry in the include list keeps it.
             if (hasInclude && !filter.IncludeExtensions!.Contains(ext)) continue;
@@ -51,18 +51,18 @@ public static class L2tCsvWriter
 
             var resolved = resolver.ResolvePrimary(rec);
             // With include prefixes set, a record is kept only when its path starts with one of
-            // them; the helper returns true on any case-insensitive prefix match.
+            // them, case-insensitively.
             if (filter.IncludePathPrefixes is { Count: > 0 } &&
-                !IsPathExcluded(resolved.Path, filter.IncludePathPrefixes)) continue;
-            if (IsPathExcluded(resolved.Path, filter.ExcludePathPrefixes)) continue;
+                !StartsWithAny(resolved.Path, filter.IncludePathPrefixes)) continue;
+            if (StartsWithAny(resolved.Path, filter.ExcludePathPrefixes)) continue;
 
             // When a name filter is set, records with no primary name are always dropped.
             if (filter.FilenameContains is { Length: > 0 } &&
-                (primaryNullable?.Name is null ||
-                 primaryNullable.Value.Name.IndexOf(filter.FilenameContains, StringComparison.OrdinalIgnoreCase) < 0))
+                (primary?.Name is null ||
+                 primary.Value.Name.IndexOf(filter.FilenameContains, StringComparison.OrdinalIgnoreCase) < 0))
                 continue;
 
-            WriteEvents(rec, primaryNullable?.Name, resolved.Path, filter.Window, sourceFile, outw);
+            WriteEvents(rec, primary?.Name, resolved.Path, filter.Window, sourceFile, outw);
         }
     }
 
@@ -130,7 +130,7 @@ public static class L2tCsvWriter
         return name[(dot + 1)..].ToLowerInvariant();
     }
 
-    private static bool IsPathExcluded(string path, IReadOnlyList<string> prefixes)
+    private static bool StartsWithAny(string path, IReadOnlyList<string>? prefixes)
     {
         if (prefixes is null || prefixes.Count == 0) return false;
         foreach (var p in prefixes)

@@ -42,8 +42,8 @@ public static class MftCsvWriter
         {
             if (!siPredicate.Keeps(rec)) continue;
 
-            var primaryNullable = rec.PrimaryName();
-            string ext = ExtensionOf(primaryNullable?.Name);
+            var primary = rec.PrimaryName();
+            string ext = ExtensionOf(primary?.Name);
             if (hasInclude && !filter.IncludeExtensions!.Contains(ext)) continue;
             if (!hasInclude && filter.ExcludeExtensions is { Count: > 0 } && filter.ExcludeExtensions.Contains(ext)) continue;
 
@@ -51,16 +51,16 @@ public static class MftCsvWriter
             // Kept only when the resolved path starts with one of the include prefixes
             // (case-insensitive).
             if (filter.IncludePathPrefixes is { Count: > 0 } &&
-                !IsPathExcluded(resolved.Path, filter.IncludePathPrefixes)) continue;
-            if (IsPathExcluded(resolved.Path, filter.ExcludePathPrefixes)) continue;
+                !StartsWithAny(resolved.Path, filter.IncludePathPrefixes)) continue;
+            if (StartsWithAny(resolved.Path, filter.ExcludePathPrefixes)) continue;
 
             // A record with no primary name cannot satisfy a name filter and is skipped.
             if (filter.FilenameContains is { Length: > 0 } &&
-                (primaryNullable?.Name is null ||
-                 primaryNullable.Value.Name.IndexOf(filter.FilenameContains, StringComparison.OrdinalIgnoreCase) < 0))
+                (primary?.Name is null ||
+                 primary.Value.Name.IndexOf(filter.FilenameContains, StringComparison.OrdinalIgnoreCase) < 0))
                 continue;
 
-            outw.Write(BuildRow(rec, primaryNullable, resolved.Path, ext, sourceFile));
+            outw.Write(BuildRow(rec, primary, resolved.Path, ext, sourceFile));
         }
     }
 
@@ -133,7 +133,7 @@ public static class MftCsvWriter
         return name[(dot + 1)..].ToLowerInvariant();
     }
 
-    private static bool IsPathExcluded(string path, IReadOnlyList<string> prefixes)
+    private static bool StartsWithAny(string path, IReadOnlyList<string>? prefixes)
     {
         if (prefixes is null || prefixes.Count == 0) return false;
         foreach (var p in prefixes)

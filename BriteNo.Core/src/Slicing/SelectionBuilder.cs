@@ -48,12 +48,11 @@ public static class SelectionBuilder
             if (!includeAllowList && filter.ExcludeExtensions is { Count: > 0 } exc && exc.Contains(ext))
                 continue;
 
-            // IsPathExcluded is reused here as a "starts with any prefix" test. The call is
-            // negated, so only records under an include prefix pass.
-            if (filter.IncludePathPrefixes is { Count: > 0 } && !IsPathExcluded(record, resolver, filter.IncludePathPrefixes))
+            // With include prefixes set, only records under one of them pass.
+            if (filter.IncludePathPrefixes is { Count: > 0 } && !PathStartsWithAny(record, resolver, filter.IncludePathPrefixes))
                 continue;
 
-            if (IsPathExcluded(record, resolver, filter.ExcludePathPrefixes))
+            if (PathStartsWithAny(record, resolver, filter.ExcludePathPrefixes))
                 continue;
 
             // An empty needle counts as no filter. A record with no primary name fails a non-empty
@@ -86,17 +85,17 @@ public static class SelectionBuilder
     }
 
     /// <summary>True when the record's resolved path starts with any of the given prefixes.</summary>
-    private static bool IsPathExcluded(
+    private static bool PathStartsWithAny(
         MftRecord rec,
         PathResolver resolver,
-        IReadOnlyList<string>? excludePrefixes)
+        IReadOnlyList<string>? prefixes)
     {
-        if (excludePrefixes is null || excludePrefixes.Count == 0)
+        if (prefixes is null || prefixes.Count == 0)
             return false;
         // The path is resolved only when prefixes are set, since resolution walks the parent chain
         // and is costly. Empty prefixes are skipped, so "" never matches every path.
         string path = resolver.ResolvePrimary(rec).Path;
-        foreach (string prefix in excludePrefixes)
+        foreach (string prefix in prefixes)
         {
             if (string.IsNullOrEmpty(prefix))
                 continue;
