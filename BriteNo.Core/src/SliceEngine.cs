@@ -146,15 +146,13 @@ public static class SliceEngine
         }
 
         string? usnSlicePath = null;
-        FilterPredicate finalPredicate;
         // Without a change journal, usnSlicePath stays null and the result reports no USN slice.
         if (source.HasUsnJournal)
         {
-            // The USN slice prunes by the window only.
-            finalPredicate = FilterPredicate.SiOnly(filter.Window);
             using var usnStream = source.OpenUsnJ();
             usnSlicePath = Path.Combine(outDir, "UsnJrnl.slice");
-            UsnSliceWriter.Write(usnStream, finalPredicate, usnSlicePath, false);
+            // The USN slice prunes by the window only.
+            UsnSliceWriter.Write(usnStream, FilterPredicate.SiOnly(filter.Window), usnSlicePath, false);
         }
 
         // Verification runs on the written file, after the journal slice, so it checks the bytes

@@ -33,10 +33,6 @@ public static class Enricher
         if (seqMatch)
         {
             string fullPath = ResolveFullPath(record!, resolver);
-            bool inUse = record!.InUse;
-            bool isDirectory = record!.IsDirectory;
-            long fileSize = record!.FileSize;
-            MacbTimes si = record!.Si;
             // Files without a primary name get empty FN times, which keeps the record non-null.
             MacbTimes fn = record!.PrimaryName()?.Fn ?? MacbTimes.Empty;
             Anomalies anomalies = Anomalies.For(record!);
@@ -46,9 +42,9 @@ public static class Enricher
                 fullPath, usnFileName, extension,
                 entry, seq, parentEntry, parentSeq,
                 fileReference,
-                InMft: true, InUse: inUse, SeqMatch: true,
-                IsDirectory: isDirectory, FileSize: fileSize,
-                Si: si, Fn: fn,
+                InMft: true, InUse: record!.InUse, SeqMatch: true,
+                IsDirectory: record!.IsDirectory, FileSize: record!.FileSize,
+                Si: record!.Si, Fn: fn,
                 SiLtFn: anomalies.SiLtFn, USecZeros: anomalies.USecZeros,
                 SourceFile: sourceFile);
         }
@@ -83,7 +79,7 @@ public static class Enricher
         ushort parentSeq = usn.ParentReferenceSequence;
         // The parent is trusted only when its sequence matches too; otherwise the path falls back
         // to the unresolved marker.
-        if (idx.TryGet(parentEntry, out MftRecord? parent) && parent!.SequenceNumber == parentSeq)
+        if (idx.TryGet(parentEntry, out MftRecord? parent) && parent.SequenceNumber == parentSeq)
         {
             PathResolver resolver = new PathResolver(idx);
             IReadOnlyList<ResolvedPath> paths = resolver.ResolveAll(parent);

@@ -93,7 +93,7 @@ public sealed class RetentionSet
             long entry = work.Dequeue();
             // Entries absent from the index stay in keep but add nothing. The writer later drops
             // any entry it cannot find through TryGet.
-            if (!idx.TryGet(entry, out MftRecord? record) || record is null)
+            if (!idx.TryGet(entry, out MftRecord? record))
                 continue; // entry absent from the array — add nothing further.
 
             // Extension ↔ base: a kept record keeps its base (if any) and every

@@ -77,6 +77,6 @@ public static class CimDateTime
         return int.Parse(span, NumberStyles.None, CultureInfo.InvariantCulture);
     }
 
-    private static FormatException Malformed(string value, string reason)
+    private static FormatException Malformed(string? value, string reason)
         => new($"'{value}' is not a valid CIM_DATETIME value — {reason}.");
 }
