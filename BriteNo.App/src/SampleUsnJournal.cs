@@ -3,9 +3,9 @@ using BriteNo.Core.Mft;
 namespace BriteNo.App;
 
 /// <summary>
-/// Builds a small $UsnJournal:$J change journal from the sample volume's MFT and
+/// Builds a small $UsnJrnl:$J change journal from the sample volume's MFT and
 /// writes it as a USN_RECORD_V2 stream, the same layout a live
-/// <c>\\.\C:\$Extend\$UsnJournal:$J</c> read yields.
+/// <c>\\.\C:\$Extend\$UsnJrnl:$J</c> read yields.
 ///
 /// The events:
 /// <list type="bullet">
