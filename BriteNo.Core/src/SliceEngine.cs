@@ -50,8 +50,8 @@ public static class SliceEngine
     /// </summary>
     /// <param name="source">The acquisition source — live volume or forensic image.</param>
     /// <param name="window">The forensic time window.</param>
-    /// <param name="outDir">The directory where the slice file and copy-plan report are written.</param>
-    /// <param name="systemEntries">The pre-resolved retention entries (the computer account SID — always kept); empty by default.</param>
+    /// <param name="outDir">The directory where the slice files and their manifest are written.</param>
+    /// <param name="systemEntries">MFT entries always kept, besides entries 0–15; empty by default.</param>
     /// <param name="sourceLabel">The human-readable name of the slice's origin, recorded in the manifest.</param>
     /// <param name="sourceKind">The provenance of the bytes, recorded in the manifest. Defaults to <c>"extracted-files"</c>.</param>
     /// <param name="layout">The slice file layout.</param>
@@ -80,8 +80,8 @@ public static class SliceEngine
     /// The forensic filter — the complete export spec; build it with
     /// <see cref="ExportFilter.Compile"/> (the per-axis semantics are documented there).
     /// </param>
-    /// <param name="outDir">The directory where the slice file and copy-plan report are written.</param>
-    /// <param name="systemEntries">The pre-resolved retention entries (the computer account SID — always kept); empty by default.</param>
+    /// <param name="outDir">The directory where the slice files and their manifest are written.</param>
+    /// <param name="systemEntries">MFT entries always kept, besides entries 0–15; empty by default.</param>
     /// <param name="sourceLabel">The human-readable name of the slice's origin, recorded in the manifest.</param>
     /// <param name="sourceKind">The provenance of the bytes, recorded in the manifest. Defaults to <c>"extracted-files"</c>.</param>
     /// <param name="layout">The slice file layout.</param>
