@@ -12,7 +12,6 @@ namespace BriteNo.Core.Vss;
 public static class CimDateTime
 {
     private const int ExpectedLength = 25;
-    private const long TicksPerMicrosecond = 10;
 
     /// <summary>
     /// Parses a CIM_DATETIME into its exact UTC instant — the wall-clock fields plus the
@@ -58,7 +57,7 @@ public static class CimDateTime
             var instant = new DateTimeOffset(year, month, day, hour, minute, second, offset);
             // Microseconds are added as ticks because the constructor takes no sub-millisecond
             // part; for example 123456 µs becomes 1,234,560 ticks.
-            return instant.AddTicks(microseconds * TicksPerMicrosecond);
+            return instant.AddTicks(microseconds * TimeSpan.TicksPerMicrosecond);
         }
         catch (ArgumentOutOfRangeException ex)
         {
