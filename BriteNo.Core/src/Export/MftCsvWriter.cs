@@ -71,9 +71,9 @@ public static class MftCsvWriter
         string parentPath = ComputeParentPath(resolvedPath, primary?.Name);
 
         // The parent fields and namespace are empty when the record has no primary $FN name.
-        string parentEntry = primary is { } pn ? pn.ParentEntry.ToString() : string.Empty;
-        string parentSeq   = primary is { } pn2 ? pn2.ParentSequence.ToString() : string.Empty;
-        string ns          = primary is { } pn3 ? NamespaceLabel(pn3.Namespace) : string.Empty;
+        string parentEntry = primary?.ParentEntry.ToString() ?? string.Empty;
+        string parentSeq   = primary?.ParentSequence.ToString() ?? string.Empty;
+        string ns          = primary is { } name ? NamespaceLabel(name.Namespace) : string.Empty;
 
         string siCrTs  = Csv.Ts(rec.Si.Created);
         string siMoTs  = Csv.Ts(rec.Si.Modified);
@@ -81,10 +81,10 @@ public static class MftCsvWriter
         string siAcTs  = Csv.Ts(rec.Si.Accessed);
         // The $FN timestamps come from the primary name only; with no name, all four columns are
         // blank.
-        string fnCrTs  = primary is { } fn0 ? Csv.Ts(fn0.Fn.Created) : string.Empty;
-        string fnMoTs  = primary is { } fn1 ? Csv.Ts(fn1.Fn.Modified) : string.Empty;
-        string fnChTs  = primary is { } fn2 ? Csv.Ts(fn2.Fn.MftChanged) : string.Empty;
-        string fnAcTs  = primary is { } fn3 ? Csv.Ts(fn3.Fn.Accessed) : string.Empty;
+        string fnCrTs  = primary is null ? string.Empty : Csv.Ts(primary.Value.Fn.Created);
+        string fnMoTs  = primary is null ? string.Empty : Csv.Ts(primary.Value.Fn.Modified);
+        string fnChTs  = primary is null ? string.Empty : Csv.Ts(primary.Value.Fn.MftChanged);
+        string fnAcTs  = primary is null ? string.Empty : Csv.Ts(primary.Value.Fn.Accessed);
 
         // Arguments map one-to-one onto Header. Blank literals hold the columns that are not
         // populated, so the count must stay 34.
