@@ -101,7 +101,7 @@ public sealed class MftRow
     /// </summary>
     public static MftRow FromRecord(MftRecord rec, ResolvedPath primary)
     {
-        var a = Anomalies.For(rec);
+        var anomalies = Anomalies.For(rec);
         return new MftRow
         {
             EntryNumber = rec.EntryNumber,
@@ -114,8 +114,8 @@ public sealed class MftRow
             SiModified = rec.Si.Modified,
             SiMftChanged = rec.Si.MftChanged,
             SiAccessed = rec.Si.Accessed,
-            SiLtFn = a.SiLtFn,
-            USecZeros = a.USecZeros,
+            SiLtFn = anomalies.SiLtFn,
+            USecZeros = anomalies.USecZeros,
         };
     }
 }
